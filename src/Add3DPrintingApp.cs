@@ -7,6 +7,16 @@ public partial class Add3DPrintingApp : Autodesk.Revit.UI.IExternalApplication
     /// </summary>
     public static string tmpFilePath = "";
     
+    /// <summary>
+    /// Registers one ribbon button that runs the Upload command from this assembly's file.
+    /// </summary>
+    public Result OnStartup(UIControlledApplication application)
+    {
+        RibbonPanel panel = application.CreateRibbonPanel("3D Printing");
+        panel.AddItem(new PushButtonData("Upload", "Upload", System.Reflection.Assembly.GetExecutingAssembly().Location, "Upload"));
+        return Result.Succeeded;
+    }
+
     public Result OnShutdown(UIControlledApplication application)
     {
         return Result.Succeeded;
