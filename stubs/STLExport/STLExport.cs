@@ -63,7 +63,7 @@ namespace BIM.STLExport
             string unit = settings.DisplayUnits.ToString();
             double scale = unit.Contains("FEET") || unit.Contains("INCHES") ? 12 : 304.8;
             List<double[][]> triangles = new FilteredElementCollector(document)
-                .Where(e => e.Category != null && (settings.Categories.Count == 0 || settings.Categories.Contains(e.Category)))
+                .Where(e => settings.Categories.Count == 0 || settings.Categories.Contains(e.Category))
                 .SelectMany(e => e.Triangles).ToList();
             if (triangles.Count == 0) return GeneratorStatus.FAILURE;
 
