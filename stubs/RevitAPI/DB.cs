@@ -35,7 +35,7 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewType { FloorPlan, DrawingSheet, ThreeD }
 
-    public enum ViewDetailLevel { Coarse = 1, Medium, Fine }
+    public enum ViewDetailLevel { Fine = 3 }
 
     public enum BuiltInParameter { VIEW_DETAIL_LEVEL, MODEL_GRAPHICS_STYLE }
 

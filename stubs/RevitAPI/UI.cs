@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI
 {
-    public enum Result { Failed = -1, Succeeded, Cancelled }
+    public enum Result { Failed = -1, Succeeded }
 
     public interface IExternalApplication
     {
