@@ -118,16 +118,14 @@ public class Upload : Autodesk.Revit.UI.IExternalCommand
                     Parameter detailPara = view.get_Parameter(BuiltInParameter.VIEW_DETAIL_LEVEL);
                     if (detailPara != null)
                     {
-                        // The short-circuit skips this Set once an earlier Set has returned true.
-                        succeeded = succeeded || detailPara.Set((int)Autodesk.Revit.DB.ViewDetailLevel.Fine);
+                        // Each Set comes first, so that the short-circuit never skips it.
+                        succeeded = detailPara.Set((int)Autodesk.Revit.DB.ViewDetailLevel.Fine) || succeeded;
                     }
 
                     Parameter graphicsStytlePara = view.get_Parameter(BuiltInParameter.MODEL_GRAPHICS_STYLE);
                     if (graphicsStytlePara != null)
                     {
-                        // Because of the short-circuit, this Set runs only when the detail-level
-                        // Set did not return true.
-                        succeeded = succeeded || graphicsStytlePara.Set(6);
+                        succeeded = graphicsStytlePara.Set(6) || succeeded;
                     }
                 }
                 catch (Exception)

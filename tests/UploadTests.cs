@@ -9,6 +9,7 @@ using Xunit;
 public class UploadTests
 {
     // Each test gets its own temp folder, where the uploader also puts its uploads.
+    private Document doc;
     private readonly string tmp = Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tmp", Path.GetRandomFileName())).FullName;
 
     public UploadTests()
@@ -21,7 +22,7 @@ public class UploadTests
         string path = Path.Combine(tmp, title + ".txt");
         File.WriteAllLines(path, model);
         var revit = new Autodesk.Revit.ApplicationServices.Application();
-        var uiApp = new UIApplication(revit) { ActiveUIDocument = new UIDocument(revit.OpenDocumentFile(path)) };
+        var uiApp = new UIApplication(revit) { ActiveUIDocument = new UIDocument(doc = revit.OpenDocumentFile(path)) };
         string message = "";
         return new Upload().Execute(new ExternalCommandData { Application = uiApp }, ref message, new ElementSet());
     }
@@ -58,6 +59,7 @@ public class UploadTests
         Assert.Equal(Result.Succeeded, Run("Maße", "units DUT_DECIMAL_INCHES", "view 1 ThreeD", "element 2 Walls 0 0 0 1 1 1", "active 1"));
         Assert.Equal(Path.Combine(tmp, "Maße.stl"), Add3DPrintingApp.tmpFilePath);
         Assert.Equal(new[] { "Maße.stl 684 in revit_1_1" }, Uploads());
+        Assert.Equal(6, doc.ActiveView.get_Parameter(BuiltInParameter.MODEL_GRAPHICS_STYLE).AsInteger());
         Assert.Equal(new[] { 0f, 12f }, Corners(Add3DPrintingApp.tmpFilePath).Distinct().OrderBy(c => c));
     }
 

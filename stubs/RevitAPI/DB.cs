@@ -1,6 +1,6 @@
 // Stand-in for Revit's API (RevitAPI.dll), not Revit itself: only the members that the add-in, the
 // STL exporter replacement and the example call. A document is read from a model file (see README.md);
-// every element shows in every view, and setting a parameter changes nothing.
+// every element shows in every view, and a parameter only keeps the value set.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -68,7 +68,11 @@ namespace Autodesk.Revit.DB
 
     public class Parameter
     {
-        public bool Set(int value) { return true; }
+        private int value;
+
+        public bool Set(int value) { this.value = value; return true; }
+
+        public int AsInteger() { return value; }
     }
 
     public class Element
@@ -80,7 +84,13 @@ namespace Autodesk.Revit.DB
         // Triangles of three corners (x, y, z) in feet.
         public List<double[][]> Triangles { get; } = new List<double[][]>();
 
-        public Parameter get_Parameter(BuiltInParameter id) { return new Parameter(); }
+        private readonly Dictionary<BuiltInParameter, Parameter> parameters = new Dictionary<BuiltInParameter, Parameter>();
+
+        public Parameter get_Parameter(BuiltInParameter id)
+        {
+            if (!parameters.ContainsKey(id)) parameters[id] = new Parameter();
+            return parameters[id];
+        }
     }
 
     public class View : Element
