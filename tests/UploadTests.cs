@@ -9,8 +9,8 @@ using Xunit;
 public class UploadTests
 {
     // Each test gets its own temp folder, where the uploader also puts its uploads.
-    private Document doc;
     private readonly string tmp = Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tmp", Path.GetRandomFileName())).FullName;
+    private Document doc;
 
     public UploadTests()
     {

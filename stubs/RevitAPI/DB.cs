@@ -88,8 +88,9 @@ namespace Autodesk.Revit.DB
 
         public Parameter get_Parameter(BuiltInParameter id)
         {
-            if (!parameters.ContainsKey(id)) parameters[id] = new Parameter();
-            return parameters[id];
+            Parameter parameter;
+            if (!parameters.TryGetValue(id, out parameter)) parameters[id] = parameter = new Parameter();
+            return parameter;
         }
     }
 
