@@ -122,10 +122,10 @@ public class Upload : Autodesk.Revit.UI.IExternalCommand
                         succeeded = detailPara.Set((int)Autodesk.Revit.DB.ViewDetailLevel.Fine) || succeeded;
                     }
 
-                    Parameter graphicsStytlePara = view.get_Parameter(BuiltInParameter.MODEL_GRAPHICS_STYLE);
-                    if (graphicsStytlePara != null)
+                    Parameter graphicsStylePara = view.get_Parameter(BuiltInParameter.MODEL_GRAPHICS_STYLE);
+                    if (graphicsStylePara != null)
                     {
-                        succeeded = graphicsStytlePara.Set(6) || succeeded;
+                        succeeded = graphicsStylePara.Set(6) || succeeded;
                     }
                 }
                 catch (Exception)
@@ -148,7 +148,7 @@ public class Upload : Autodesk.Revit.UI.IExternalCommand
         UnitType unitType = UnitType.UT_Length;
         // These length format options decide both the unit passed to the exporter and the unit
         // label sent to the uploader.
-        FormatOptions modelformatOptions = modelUnits.GetFormatOptions(unitType);
+        FormatOptions modelFormatOptions = modelUnits.GetFormatOptions(unitType);
 
        
         bool isExported = false;
@@ -157,7 +157,7 @@ public class Upload : Autodesk.Revit.UI.IExternalCommand
         {
             // A FileNotFoundException is caught here because the STL exporter library may not be
             // installed.
-            isExported = _3D_Printing_App.StlExport.ExportToSTL(modelFileName, modelformatOptions, revit.Application, view);
+            isExported = _3D_Printing_App.StlExport.ExportToSTL(modelFileName, modelFormatOptions, revit.Application, view);
         }
         catch (FileNotFoundException)
         {
@@ -187,24 +187,24 @@ public class Upload : Autodesk.Revit.UI.IExternalCommand
         if (isExported == true) 
         {
             // Convert STL model to mm/inch
-            Autodesk.Revit.DB.DisplayUnitType currentModelUnit = modelformatOptions.DisplayUnits;
+            Autodesk.Revit.DB.DisplayUnitType currentModelUnit = modelFormatOptions.DisplayUnits;
             // All foot and inch display units map to "in". Every other unit maps to "mm".
-            if ((modelformatOptions.DisplayUnits == Autodesk.Revit.DB.DisplayUnitType.DUT_DECIMAL_INCHES) ||
-                              (modelformatOptions.DisplayUnits == Autodesk.Revit.DB.DisplayUnitType.DUT_FEET_FRACTIONAL_INCHES) ||
-                              (modelformatOptions.DisplayUnits == Autodesk.Revit.DB.DisplayUnitType.DUT_FRACTIONAL_INCHES) ||
-                              (modelformatOptions.DisplayUnits == Autodesk.Revit.DB.DisplayUnitType.DUT_DECIMAL_FEET))
+            if ((modelFormatOptions.DisplayUnits == Autodesk.Revit.DB.DisplayUnitType.DUT_DECIMAL_INCHES) ||
+                              (modelFormatOptions.DisplayUnits == Autodesk.Revit.DB.DisplayUnitType.DUT_FEET_FRACTIONAL_INCHES) ||
+                              (modelFormatOptions.DisplayUnits == Autodesk.Revit.DB.DisplayUnitType.DUT_FRACTIONAL_INCHES) ||
+                              (modelFormatOptions.DisplayUnits == Autodesk.Revit.DB.DisplayUnitType.DUT_DECIMAL_FEET))
             {
                 // The DisplayUnits change is reverted once the upload call returns.
-                modelformatOptions.DisplayUnits = Autodesk.Revit.DB.DisplayUnitType.DUT_DECIMAL_INCHES;
+                modelFormatOptions.DisplayUnits = Autodesk.Revit.DB.DisplayUnitType.DUT_DECIMAL_INCHES;
                 StartUpload(modelFileName, "in", "revit_1_1");
             }
             else
             {
-                modelformatOptions.DisplayUnits = Autodesk.Revit.DB.DisplayUnitType.DUT_MILLIMETERS;
+                modelFormatOptions.DisplayUnits = Autodesk.Revit.DB.DisplayUnitType.DUT_MILLIMETERS;
                 StartUpload(modelFileName, "mm", "revit_1_1");
             }
             // Restores the unit captured before the change.
-            modelformatOptions.DisplayUnits = currentModelUnit;
+            modelFormatOptions.DisplayUnits = currentModelUnit;
             return Result.Succeeded;
         }
         else return Result.Failed;

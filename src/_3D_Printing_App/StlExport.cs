@@ -67,11 +67,11 @@ namespace _3D_Printing_App
                   exportViewParameters, useMetricUnits, categories,
                   currentDisplayUnits);
 
-                DataGenerator new_3d = new DataGenerator(m_Revit.Application,
+                DataGenerator generator = new DataGenerator(m_Revit.Application,
                   m_Revit.ActiveUIDocument.Document, m_View);
 
                 // Only SUCCESS counts as exported. Every other status returns false.
-                if (new_3d.SaveSTLFile(fileName, stlSettings) !=
+                if (generator.SaveSTLFile(fileName, stlSettings) !=
                   DataGenerator.GeneratorStatus.SUCCESS)
                 {
                     rc = false;
