@@ -48,9 +48,9 @@ namespace _3D_Printing_App
                 // In a family document the category list is left empty.
                 if (!m_Revit.ActiveUIDocument.Document.IsFamilyDocument)
                 {
-                    foreach (Object node in treeView.Nodes)
+                    foreach (TreeNode node in treeView.Nodes)
                     {
-                        AddSelectedTreeNode((TreeNode)node, categories);
+                        AddSelectedTreeNode(node, categories);
                     }
                 }
 
@@ -109,9 +109,8 @@ namespace _3D_Printing_App
                 return node;
             }
 
-            foreach (Object subCategoryObject in category.SubCategories)
+            foreach (Category subCategory in category.SubCategories)
             {
-                Category subCategory = (Category)subCategoryObject;
                 TreeNode childNode = GetChildNode(subCategory, view);
                 if (childNode != null)
                 {
@@ -130,9 +129,9 @@ namespace _3D_Printing_App
 
             if (treeNode.Nodes.Count != 0)
             {
-                foreach (Object node in treeNode.Nodes)
+                foreach (TreeNode node in treeNode.Nodes)
                 {
-                    AddSelectedTreeNode((TreeNode)node, selectedCategories);
+                    AddSelectedTreeNode(node, selectedCategories);
                 }
             }
         }
