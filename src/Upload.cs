@@ -76,9 +76,9 @@ public class Upload : Autodesk.Revit.UI.IExternalCommand
                 foreach (ElementId id in selectedIds)
                 {
                     Element element = uiDoc.Document.GetElement(id);
-                    if (element as Viewport != null)
+                    if (element is Viewport)
                     {
-                        ele = uiDoc.Document.GetElement(id);
+                        ele = element;
                         break;
                     }
                     
@@ -145,10 +145,9 @@ public class Upload : Autodesk.Revit.UI.IExternalCommand
             return Result.Failed;
         }
         Units modelUnits = doc.GetUnits();
-        UnitType unitType = UnitType.UT_Length;
         // These length format options decide both the unit passed to the exporter and the unit
         // label sent to the uploader.
-        FormatOptions modelFormatOptions = modelUnits.GetFormatOptions(unitType);
+        FormatOptions modelFormatOptions = modelUnits.GetFormatOptions(UnitType.UT_Length);
 
        
         bool isExported = false;
@@ -184,7 +183,7 @@ public class Upload : Autodesk.Revit.UI.IExternalCommand
             }
             else return Result.Failed;
         }
-        if (isExported == true) 
+        if (isExported)
         {
             // Convert STL model to mm/inch
             Autodesk.Revit.DB.DisplayUnitType currentModelUnit = modelFormatOptions.DisplayUnits;
